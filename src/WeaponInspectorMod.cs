@@ -14,6 +14,8 @@ using InputDevices = UnityEngine.XR.InputDevices;
 using XRNode = UnityEngine.XR.XRNode;
 using CommonUsages = UnityEngine.XR.CommonUsages;
 
+[assembly: MelonInfo(typeof(WeaponInspector.WeaponInspectorMod), "GEARVISION", "0.5.0", "GEARVISION")]
+
 namespace WeaponInspector
 {
     public class WeaponInspectorMod : MelonMod
