@@ -632,6 +632,7 @@ namespace WeaponInspector
                 // Releasing everything closes the panel.
                 if (leftObject == null && rightObject == null)
                 {
+                    currentWeaponName = null;
                     manualInfoVisible = false;
                     HideInspector(immediate: false);
                 }
@@ -1519,7 +1520,6 @@ namespace WeaponInspector
                 currentAlpha = 0f;
                 currentTarget = null;
                 currentWeaponInfo = null;
-                currentWeaponName = null;
                 scanActive = false;
                 swooshActive = false;
                 hasLockedRotation = false;

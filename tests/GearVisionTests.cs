@@ -171,7 +171,13 @@ namespace WeaponInspector.Tests
         public void FavoriteMarkIsSavedShownHiddenAndCleared()
         {
             Scan("Pistol", 1f, 0f, true, 12);
+            host.Wait(5f);
+            Assert.False(host.PanelShown);
             host.PressMenu(Tags + "Toggle Favorite Held", true);
+            host.Release(false);
+            host.PressMenu(Tags + "Toggle Favorite Held", true);
+            host.Grab(false, "Pistol");
+            host.Wait(1f);
             Assert.Equal("[ FAVORITE ]", Lines[0]);
 
             MelonPreferences.Save();
