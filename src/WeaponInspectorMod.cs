@@ -81,7 +81,7 @@ namespace WeaponInspector
         private float nextScanUpdate;
         private int lastScanCharacterCount = -1;
         private const float ScanDuration = 0.70f;
-        private const float ScanRefreshRate = 0.033333335f;
+        private const float ScanRefreshInterval = 1f / 30f;
         private int loadedFontIndex = -1;
         private readonly string[][] availableFonts = new[]
         {
@@ -1195,7 +1195,7 @@ namespace WeaponInspector
             if (now < nextScanUpdate)
                 return;
 
-            nextScanUpdate = now + ScanRefreshRate;
+            nextScanUpdate = now + ScanRefreshInterval;
 
             float progress = Mathf.Clamp01((now - scanStartTime) / ScanDuration);
             int visibleCharacters = Mathf.FloorToInt(fullInspectorText.Length * progress);
